@@ -15,6 +15,7 @@ namespace Zenberex
     {
         // ✅ Manifest'ta relative path ile tutacağız; URL olarak sabit URL vereceğiz.
         private static readonly string manifestUrl =
+            Environment.GetEnvironmentVariable("ZENBEREX_MANIFEST_URL") ??
             "https://updates.example/zenberex/updates/manifest.json";
 
         // Uygulamanın çalıştığı dizin (WinForms için AppContext.BaseDirectory daha doğru olur)
@@ -30,8 +31,7 @@ namespace Zenberex
         {
             try
             {
-                using var client = new HttpClient();
-                client.Timeout = TimeSpan.FromSeconds(15);
+                using var client = HttpCompat.Build(TimeSpan.FromSeconds(15));
 
                 // ✅ Manifest'i al
                 string manifestJson = await client.GetStringAsync(manifestUrl);
