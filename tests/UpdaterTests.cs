@@ -99,7 +99,7 @@ public class UpdateRunTests
         return p.ExitCode;
     }
 
-    private static void Click(string button) { int rc = Run("timeout", $"30 bash -c \"{ClickScript}\" {button}"); if (rc != 0) Run("import", $"-window root /tmp/fail_{button}.png"); Assert.Equal(0, rc); }
+    private static void Click(string button) => Assert.Equal(0, Run("timeout", $"30 bash -c \"{ClickScript}\" {button}"));
 
     private static bool Eventually(Func<bool> condition)
     {
