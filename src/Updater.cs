@@ -39,7 +39,7 @@ namespace Zenberex
                 if (string.IsNullOrWhiteSpace(manifestJson) || !manifestJson.TrimStart().StartsWith("{"))
                     return false;
 
-                var doc = JsonDocument.Parse(manifestJson);
+                using var doc = JsonDocument.Parse(manifestJson);
                 var root = doc.RootElement;
 
                 // ✅ version
@@ -57,7 +57,7 @@ namespace Zenberex
                     : "";
 
                 // \n literal'ları gerçek newline'a çevir
-                releaseNotes = releaseNotes.Replace("\\n", Environment.NewLine).Replace("\n", Environment.NewLine);
+                releaseNotes = releaseNotes.Replace("\n", Environment.NewLine).Replace("\\n", Environment.NewLine);
 
                 // Güncel sürüm
                 string currentVersionRaw = GetAssemblyVersion();
@@ -75,12 +75,12 @@ namespace Zenberex
                   $"📋 Değişiklikler:\n{releaseNotes}\n\n" +
                   $"Güncelleme başlatılsın mı?",
                   "ZenbeRex Güncellemesi",
-                  MessageBoxButtons.YesNo,
+                  forceUpdate ? MessageBoxButtons.OK : MessageBoxButtons.YesNo,
                   MessageBoxIcon.Information
 );
 
 
-                if (result != DialogResult.Yes)
+                if (!forceUpdate && result != DialogResult.Yes)
                     return false;
 
                 // ✅ MANIFEST formatı: "files": [ { path, hash, url } ... ]
@@ -88,6 +88,7 @@ namespace Zenberex
                  filesProp.ValueKind == JsonValueKind.Array)
                 {
                     Directory.CreateDirectory(backupDirectory);
+                    string? fileError = null;
 
                     foreach (var file in filesProp.EnumerateArray())
                     {
@@ -127,6 +128,9 @@ namespace Zenberex
 
                             // İndir
                             byte[] data = await client.GetByteArrayAsync(url);
+                            using (var md5 = MD5.Create())
+                                if (!string.Equals(BitConverter.ToString(md5.ComputeHash(data)).Replace("-", ""), expectedHash, StringComparison.OrdinalIgnoreCase))
+                                    throw new InvalidDataException("İndirilen dosyanın hash'i manifest ile uyuşmuyor: " + path);
 
                             string fileDir = Path.GetDirectoryName(fullPath);
                             if (!string.IsNullOrEmpty(fileDir))
@@ -141,7 +145,15 @@ namespace Zenberex
                         catch (Exception fileEx)
                         {
                             Debug.WriteLine($"[Updater] Dosya güncelleme hatası: {fileEx.Message}");
+                            fileError = fileEx.Message;
                         }
+                    }
+
+                    if (fileError != null)
+                    {
+                        MessageBox.Show("❌ Güncelleme tamamlanamadı:\n" + fileError,
+                          "ZenbeRex Güncellemesi", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return false;
                     }
 
                     MessageBox.Show("✅ Güncelleme tamamlandı! Uygulama yeniden başlatılıyor...",
@@ -310,7 +322,7 @@ if %errorlevel%==0 (
 )
 
 REM 2) Dosyaları kopyala (robocopy: /E alt dizinler, /R:3 yeniden deneme, /W:1 bekleme)
-robocopy ""{sourceDir}"" ""{targetDir}"" /E /R:3 /W:1 >nul
+robocopy ""{sourceDir}"" ""{targetDir.TrimEnd('\\')}"" /E /R:3 /W:1 >nul
 
 REM 3) Uygulamayı yeniden başlat
 start """" ""{exePath}""

@@ -171,6 +171,20 @@ public class UpdateRunTests
             Click("No");
             Click("OK"); // lisans kutusu
             Assert.True(Eventually(() => Run("pgrep", $"-f {app}") != 0));
+
+            // İndirilen içerik manifest'teki hash'i tutmuyor: yazılmaz, "tamamlanamadı" denir, yeniden başlamaz
+            server.Files["a.txt"] = Encoding.UTF8.GetBytes("bozuk a");
+            server.Files["manifest.json"] = Encoding.UTF8.GetBytes(
+                $@"{{""version"":""1.0.1"",""files"":[{{""path"":""a.txt"",""hash"":""{Md5("daha yeni a")}"",""url"":""{server.Url}a.txt""}}]}}");
+            using (var p = Start(app, server, tmp))
+            {
+                Click("Yes");
+                Click("OK"); // "Güncelleme tamamlanamadı"
+                Click("OK"); // lisans kutusu
+                Assert.True(p.WaitForExit(30000));
+            }
+            Assert.Equal("yeni a", File.ReadAllText(Path.Combine(app, "a.txt")));
+            Assert.Equal(5, server.Requests.Count);
         }
         finally { CleanUp(app, tmp); }
     }
