@@ -6,7 +6,7 @@ internal static class HttpCompat
   public static readonly HttpClient Default = Build(TimeSpan.FromSeconds(10));
   public static HttpClient Build(TimeSpan timeout)
   {
-    var h = new SocketsHttpHandler
+    var handler = new SocketsHttpHandler
     {
       AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
       PooledConnectionLifetime = TimeSpan.FromMinutes(10),
@@ -14,11 +14,11 @@ internal static class HttpCompat
       AllowAutoRedirect = true,
       SslOptions = new System.Net.Security.SslClientAuthenticationOptions { EnabledSslProtocols = System.Security.Authentication.SslProtocols.None }
     };
-    var c = new HttpClient(h)
+    var client = new HttpClient(handler)
     {
       Timeout = timeout
     };
-    c.DefaultRequestHeaders.ConnectionClose = false;
-    return c;
+    client.DefaultRequestHeaders.ConnectionClose = false;
+    return client;
   }
 }
