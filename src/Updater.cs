@@ -13,7 +13,7 @@ namespace Zenberex
 {
     public static class Updater
     {
-        // ✅ Manifest'ta relative path ile tutacağız; URL olarak sabit URL vereceğiz.
+        // Manifest'ta relative path ile tutacağız; URL olarak sabit URL vereceğiz.
         private static readonly string manifestUrl =
             Environment.GetEnvironmentVariable("ZENBEREX_MANIFEST_URL") ??
             "https://updates.example/zenberex/updates/manifest.json";
@@ -33,7 +33,7 @@ namespace Zenberex
             {
                 using var client = HttpCompat.Build(TimeSpan.FromSeconds(15));
 
-                // ✅ Manifest'i al
+                // Manifest'i al
                 string manifestJson = await client.GetStringAsync(manifestUrl);
 
                 if (string.IsNullOrWhiteSpace(manifestJson) || !manifestJson.TrimStart().StartsWith("{"))
@@ -42,16 +42,16 @@ namespace Zenberex
                 using var doc = JsonDocument.Parse(manifestJson);
                 var root = doc.RootElement;
 
-                // ✅ version
+                // version
                 if (!root.TryGetProperty("version", out var versionProp))
                     return false;
 
                 string latestVersionRaw = versionProp.GetString() ?? "0.0.0";
 
-                // ✅ force_update (JSON'da "force_update")
+                // force_update (JSON'da "force_update")
                 bool forceUpdate = root.TryGetProperty("force_update", out var forceProp) && forceProp.GetBoolean();
 
-                // ✅ release notes (JSON'da "release_notes")
+                // release notes (JSON'da "release_notes")
                 string releaseNotes = root.TryGetProperty("release_notes", out var notesProp)
                     ? (notesProp.GetString() ?? "")
                     : "";
@@ -83,7 +83,7 @@ namespace Zenberex
                 if (!forceUpdate && result != DialogResult.Yes)
                     return false;
 
-                // ✅ MANIFEST formatı: "files": [ { path, hash, url } ... ]
+                // MANIFEST formatı: "files": [ { path, hash, url } ... ]
                 if (root.TryGetProperty("files", out var filesProp) &&
                  filesProp.ValueKind == JsonValueKind.Array)
                 {
@@ -163,7 +163,7 @@ namespace Zenberex
                     return true;
                 }
 
-                // ✅ ALTERNATİF: Tek ZIP ile güncelleme
+                // ALTERNATİF: Tek ZIP ile güncelleme
                 // Sunucuda "manifest.json" → "download_url" alanı
                 if (root.TryGetProperty("download_url", out var dlProp) &&
                     !string.IsNullOrWhiteSpace(dlProp.GetString()))
