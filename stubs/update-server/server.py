@@ -9,33 +9,33 @@ update.zip instead, and the manifest names it as download_url.
 """
 import argparse, functools, hashlib, http.server, json, os, urllib.parse, zipfile
 
-p = argparse.ArgumentParser()
-p.add_argument("folder")
-p.add_argument("--version", required=True)
-p.add_argument("--notes", default="")
-p.add_argument("--port", type=int, default=8080)
-p.add_argument("--zip", action="store_true")
-a = p.parse_args()
+parser = argparse.ArgumentParser()
+parser.add_argument("folder")
+parser.add_argument("--version", required=True)
+parser.add_argument("--notes", default="")
+parser.add_argument("--port", type=int, default=8080)
+parser.add_argument("--zip", action="store_true")
+args = parser.parse_args()
 
-base = f"http://127.0.0.1:{a.port}/"
-names = sorted(os.path.relpath(os.path.join(d, f), a.folder).replace(os.sep, "/")
-               for d, _, fs in os.walk(a.folder) for f in fs)
+base = f"http://127.0.0.1:{args.port}/"
+names = sorted(os.path.relpath(os.path.join(d, f), args.folder).replace(os.sep, "/")
+               for d, _, fs in os.walk(args.folder) for f in fs)
 names = [n for n in names if n not in ("manifest.json", "update.zip")]
-manifest = {"version": a.version, "release_notes": a.notes, "force_update": False}
-if a.zip:
-    with zipfile.ZipFile(os.path.join(a.folder, "update.zip"), "w") as z:
+manifest = {"version": args.version, "release_notes": args.notes, "force_update": False}
+if args.zip:
+    with zipfile.ZipFile(os.path.join(args.folder, "update.zip"), "w") as z:
         for n in names:
-            z.write(os.path.join(a.folder, n), n)
+            z.write(os.path.join(args.folder, n), n)
     manifest["download_url"] = base + "update.zip"
 else:
     manifest["files"] = []
     for n in names:
-        with open(os.path.join(a.folder, n), "rb") as f:
+        with open(os.path.join(args.folder, n), "rb") as f:
             md5 = hashlib.md5(f.read()).hexdigest()
         manifest["files"].append({"path": n, "hash": md5, "url": base + urllib.parse.quote(n)})
-with open(os.path.join(a.folder, "manifest.json"), "w", encoding="utf-8") as f:
+with open(os.path.join(args.folder, "manifest.json"), "w", encoding="utf-8") as f:
     json.dump(manifest, f, ensure_ascii=False, indent=2)
 
 print(f"ZENBEREX_MANIFEST_URL={base}manifest.json", flush=True)
-handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=a.folder)
-http.server.ThreadingHTTPServer(("127.0.0.1", a.port), handler).serve_forever()
+handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=args.folder)
+http.server.ThreadingHTTPServer(("127.0.0.1", args.port), handler).serve_forever()
